@@ -61,11 +61,11 @@ namespace iChain.Tests
         }
 
         [Theory]
-        [InlineData("UI=2", "INSTALLDIR=/opt/chained", "2")]
-        [InlineData("UI=3", "INSTALLDIR=\"/opt/chained\"", "3")]
-        public void ChainInstall_CachesPackageAndInstallsItFromTheCacheInTheParentTransaction(string sUI, string sInstallDir, string sUILevel)
+        [InlineData("2", "UI=2", "INSTALLDIR=/opt/chained")]
+        [InlineData("3", "INSTALLDIR=\"/opt/chained\"")]
+        public void ChainInstall_CachesPackageAndInstallsItFromTheCacheInTheParentTransaction(string sUILevel, params string[] options)
         {
-            RunChain("5", Package, sUI, sInstallDir);
+            RunChain(new[] { "5", Package }.Concat(options).ToArray());
 
             AssertCached();
             Assert.Contains("Joining Transaction", ChainLog);
