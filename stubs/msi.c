@@ -56,6 +56,11 @@ static gchar *ToUtf8(const gunichar2 *sText)
     return sText ? g_utf16_to_utf8(sText, -1, NULL, NULL, NULL) : NULL;
 }
 
+static LibmsiDatabase *OpenReadOnly(const gchar *sPath)
+{
+    return sPath ? libmsi_database_new(sPath, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
+}
+
 /* Appends one line to the log that MsiEnableLogW named; the first line after it replaces the file unless it asked to append. */
 static void WriteLog(const char *sFormat, ...)
 {
@@ -80,7 +85,7 @@ static void WriteLog(const char *sFormat, ...)
 guint MsiOpenDatabaseW(const gunichar2 *szDatabasePath, intptr_t iOpenMode, int *phDatabase)
 {
     gchar *sPath = ToUtf8(szDatabasePath);
-    LibmsiDatabase *db = sPath ? libmsi_database_new(sPath, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
+    LibmsiDatabase *db = OpenReadOnly(sPath);
     g_free(sPath);
     if (!db)
     {
@@ -220,7 +225,7 @@ guint MsiEnableLogW(guint iLogMode, const gunichar2 *szLogFile, guint iLogAttrib
 guint MsiInstallProductW(const gunichar2 *szPackagePath, const gunichar2 *szCommandLine)
 {
     gchar *sPackage = ToUtf8(szPackagePath);
-    LibmsiDatabase *db = sPackage ? libmsi_database_new(sPackage, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
+    LibmsiDatabase *db = OpenReadOnly(sPackage);
     if (!db)
     {
         g_free(sPackage);
