@@ -54,10 +54,11 @@ namespace iChain.Tests
 
         void AssertInstalledFromCache(string sUILevel, string sCommandLine)
         {
-            Assert.Contains("=== Installing package: " + Path.Combine(CacheDir, "chained.msi") + " ===", MsiLog);
-            Assert.Contains("UI level: " + sUILevel, MsiLog);
-            Assert.Contains("Command line: " + sCommandLine + "\n", MsiLog);
-            Assert.EndsWith("=== Transaction committed ===\n", MsiLog);
+            string sLog = MsiLog;
+            Assert.Contains("=== Installing package: " + Path.Combine(CacheDir, "chained.msi") + " ===", sLog);
+            Assert.Contains("UI level: " + sUILevel, sLog);
+            Assert.Contains("Command line: " + sCommandLine + "\n", sLog);
+            Assert.EndsWith("=== Transaction committed ===\n", sLog);
         }
 
         [Theory]
