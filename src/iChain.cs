@@ -216,12 +216,14 @@ namespace iChain
                         {
                             log.Log("Elevated Lauch Failed. Rollback Install.");
                             //return failed
+                            Environment.ExitCode = 1;
                             return;
                         }
                     }
                     else
                     {
                         log.Log("Already Elevated and Cache still fails. Rollback Install.");
+                        Environment.ExitCode = 1;
                     }
                 }
 
@@ -246,6 +248,7 @@ namespace iChain
                     catch (Exception ex)
                     {
                         log.Log("TransactionFromHandle Exception: " + ex.Message);
+                        Environment.ExitCode = 1;
                     }
                 }
 
@@ -270,6 +273,7 @@ namespace iChain
             catch (Exception ex)
             {
                 log.Log("Exception in Chainer: " + ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -35,9 +35,9 @@ namespace iChain.Tests
             return p.ExitCode;
         }
 
-        void RunChain(params string[] args)
+        int RunChain(params string[] args)
         {
-            Run("mono", new[] { s_sExePath }.Concat(args).ToArray());
+            return Run("mono", new[] { s_sExePath }.Concat(args).ToArray());
         }
 
         string ReadLog(string sName)
@@ -66,7 +66,7 @@ namespace iChain.Tests
         [InlineData("3", "INSTALLDIR=\"/opt/chained\"")]
         public void ChainInstall_CachesPackageAndInstallsItFromTheCacheInTheParentTransaction(string sUILevel, params string[] options)
         {
-            RunChain(new[] { "5", Package }.Concat(options).ToArray());
+            Assert.Equal(0, RunChain(new[] { "5", Package }.Concat(options).ToArray()));
 
             AssertCached();
             Assert.Contains("Joining Transaction", ChainLog);
@@ -74,13 +74,16 @@ namespace iChain.Tests
         }
 
         [Fact]
-        public void CacheOnly_CachesAndInstallsNothing()
+        public void CacheOnly_CachesAndInstallsNothingAndFailsWhenItCannotCache()
         {
-            RunChain("5", Package, "UI=2", "/CacheOnly");
+            Assert.Equal(0, RunChain("5", Package, "UI=2", "/CacheOnly"));
 
             AssertCached();
             Assert.DoesNotContain("Joining Transaction", ChainLog);
             Assert.Equal("", MsiLog);
+
+            File.Delete(Path.Combine(SourceDir, "IntelHS.cab"));
+            Assert.Equal(1, RunChain("5", Package, "UI=2", "/CacheOnly"));
         }
 
         [Fact]
@@ -101,16 +104,16 @@ namespace iChain.Tests
         [Fact]
         public void BadInput_IsLoggedAndNothingIsInstalled()
         {
-            RunChain();
+            Assert.Equal(1, RunChain());
             Assert.Contains("Exception in Chainer: Index was outside the bounds of the array.", ChainLog);
 
             string sNotAnMsi = Path.Combine(SourceDir, "notes.msi");
             File.WriteAllText(sNotAnMsi, "not a package");
-            RunChain("5", sNotAnMsi);
+            Assert.Equal(1, RunChain("5", sNotAnMsi));
             Assert.Contains("Source MSI: " + sNotAnMsi + "\nException in Chainer:", ChainLog);
             Assert.False(Directory.Exists(Path.Combine(m_sWorkDir, "Windows")));
 
-            RunChain("0", Package, "UI=2");
+            Assert.Equal(1, RunChain("0", Package, "UI=2"));
             Assert.Contains("TransactionFromHandle Exception:", ChainLog);
             Assert.Equal("", MsiLog);
         }
