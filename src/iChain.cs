@@ -174,7 +174,7 @@ namespace iChain
                     }
                 }
                 //make sure iChained MSI is cached so won't have to prompt for source when rolling back, get product code to ensure package has old cached version.
-                Microsoft.Deployment.WindowsInstaller.Database dbSrcMsi = new Database(fileMSIname);
+                Database dbSrcMsi = new Database(fileMSIname);
                 string sPath = Path.GetDirectoryName(fileMSIname);
 
                 var productCode = dbSrcMsi.ExecuteStringQuery("SELECT `Value` FROM `Property` WHERE `Property`='ProductCode'");
@@ -184,9 +184,9 @@ namespace iChain
                     msiProductCode = productCode[0];
                 }
 
-                string cacheDir = System.IO.Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "Installer");
-                cacheDir = System.IO.Path.Combine(cacheDir, "_" + msiProductCode);
-                string destFile = System.IO.Path.Combine(cacheDir, System.IO.Path.GetFileName(fileMSIname));
+                string cacheDir = Path.Combine(Environment.GetEnvironmentVariable("SystemRoot"), "Installer");
+                cacheDir = Path.Combine(cacheDir, "_" + msiProductCode);
+                string destFile = Path.Combine(cacheDir, Path.GetFileName(fileMSIname));
                 log.Log("MSI to install: " + destFile);
 
                 try
@@ -196,10 +196,10 @@ namespace iChain
                     {
                         Directory.CreateDirectory(cacheDir);
                     }
-                    System.IO.File.Copy(fileMSIname, destFile, true);
+                    File.Copy(fileMSIname, destFile, true);
                     string sCabRoot = Path.Combine(sPath, "IntelHS.cab");
                     string sCabCache = Path.Combine(cacheDir, "IntelHS.cab");
-                    System.IO.File.Copy(sCabRoot, sCabCache, true);
+                    File.Copy(sCabRoot, sCabCache, true);
                 }
                 catch(Exception ex)
                 {
