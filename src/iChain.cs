@@ -73,7 +73,7 @@ namespace iChain
 
         static void Main(string[] args)
         {
-            string externalReference = "ICHAIN=TRUE";//PARAM PASSED TO CHAINEE TO AVOID CIR
+            string commandLine = "ICHAIN=TRUE";//PARAM PASSED TO CHAINEE TO AVOID CIR
 
             string thisApp = Assembly.GetExecutingAssembly().Location;
 
@@ -262,10 +262,10 @@ namespace iChain
                     {
                         Installer.SetInternalUI(InstallUIOptions.Basic);
                     }
-                    externalReference += " INSTALLDIR=" + installDir;
+                    commandLine += " INSTALLDIR=" + installDir;
                     Installer.EnableLog(InstallLogFull, sbMsiLog.ToString(), false, true);
-                    log.Log("passed paramers to install: " + externalReference);
-                    Installer.InstallProduct(destFile, externalReference);
+                    log.Log("passed paramers to install: " + commandLine);
+                    Installer.InstallProduct(destFile, commandLine);
                     transaction.Commit();
                     transaction.Close();
                 }
