@@ -102,27 +102,27 @@ namespace iChain
             string installDir = "";
             try
             {
-                StringBuilder sbbuild = new StringBuilder();
-                sbbuild.Append("iChain Args: ");
+                StringBuilder sbArgsLog = new StringBuilder();
+                sbArgsLog.Append("iChain Args: ");
                 for (int i = 0; i < args.Count(); i++)
                 {
                     if (i == 0 && !args[i].StartsWith("\""))
                     {
-                        sbbuild.Append('"');
+                        sbArgsLog.Append('"');
                         sbArgs.Append(@"""");
                     }
-                    sbbuild.Append(args[i]);
+                    sbArgsLog.Append(args[i]);
                     sbArgs.Append(args[i]);
                     if (i < args.Count() - 1)
                     {
                         if (!args[i].EndsWith("\""))
                         {
-                            sbbuild.Append("\", \"");
+                            sbArgsLog.Append("\", \"");
                             sbArgs.Append("\" \"");
                         }
                         else
                         {
-                            sbbuild.Append(", ");
+                            sbArgsLog.Append(", ");
                             sbArgs.Append(" ");
                         }
                     }
@@ -130,13 +130,13 @@ namespace iChain
                     {
                         if (!args[i].EndsWith("\""))
                         {
-                            sbbuild.Append('"');
+                            sbArgsLog.Append('"');
                             sbArgs.Append(@"""");
                         }
                     }
                 }
                 log.Log("Arguments: " + args.Count());
-                log.Log(sbbuild.ToString());
+                log.Log(sbArgsLog.ToString());
 
                 elevatedArgs = sbArgs.ToString();
 
